@@ -12,6 +12,10 @@ using System.Windows.Threading;
 
 namespace SoltaTix
 {
+	/// <summary>
+	/// Final result of the installer, handed to actionExitInstaller. Any value other than Success
+	/// makes onTimerTick stop the state machine.
+	/// </summary>
 	public enum ExitReason
 	{
 		/// <summary>
@@ -34,5 +38,10 @@ namespace SoltaTix
 		CannotStartTormera,
 		TormeraCrashed,
 		InternalCodeError,
+
+		Unknown,
+		NextViewNotSupported,
+		NoDownloadLinkFound,
+		InstallerRunningTooLong,
 	}
 }

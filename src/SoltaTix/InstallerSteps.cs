@@ -18,29 +18,6 @@ using ManagedInterfaces;
 
 namespace SoltaTix
 {
-    /// <summary>
-    /// Final result of the installer, handed to actionExitInstaller. Any value other than Success
-    /// makes onTimerTick stop the state machine.
-    /// </summary>
-    public enum ExitReason
-    {
-        Success,
-		Canceled,
-
-		VCRedistInstallError,
-		NetCoreInstallError,
-		MSIError,
-
-		CannotDownloadArchive,
-        CannotUnpackSetupArchive,
-		CannotStartTormera,
-		TormeraCrashed,
-
-		Unknown,
-
-		InternalCodeError
-    }
-
 	/// <summary>
 	/// Steps run strictly in declaration order, because onTimerTick advances with currentStep++.
 	/// Inserting or reordering members changes the execution order and the IsCancelEnabled boundary
@@ -110,8 +87,8 @@ namespace SoltaTix
 		/// </summary>
 		volatile byte sfxArchive_DownloadedPercentage = 111;
 		/// <summary>
-		/// Set only once the downloaded file has been checked. Left null if no file was written, so
-		/// the download step then never reports finished.
+		/// Set once the download has ended and the downloaded file has been checked. When no file
+		/// was written, the download step ends with CannotDownloadArchive.
 		/// </summary>
 		ExitReason? sfxArchiveDownloadEnded = null;
 
@@ -312,9 +289,10 @@ namespace SoltaTix
 		private async Task downloadAndCheckArchive(string url, string filePath, CancellationToken token)
 		{
 			await downloadArchive(url, filePath, token);
+			ExitReason exitReason = ExitReason.CannotDownloadArchive;
 			if (File.Exists(filePath))
 			{
-				ExitReason exitReason = ExitReason.Success;
+				exitReason = ExitReason.Success;
 				string certificate = "C=DE, S=Baden Wuerttemberg, L=Karlsruhe, O=Tormera AG, OU=Digital ID Class 3 - Microsoft Software Validation v2, CN=Tormera AG";
 
 				// A cancelled or unsigned download is deleted so it cannot be unpacked. Either
@@ -328,10 +306,10 @@ namespace SoltaTix
 					}
 					catch(Exception) { }
 				}
-				lock (sfxArchive_Synch)
-				{
-					sfxArchiveDownloadEnded = exitReason;
-				}
+			}
+			lock (sfxArchive_Synch)
+			{
+				sfxArchiveDownloadEnded = exitReason;
 			}
 		}
 		

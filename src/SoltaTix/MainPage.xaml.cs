@@ -83,9 +83,8 @@ namespace SoltaTix
 
 		private void MainPage_KeyDown(object sender, KeyEventArgs e)
 		{
-			// Return starts the install even when the Install button is disabled because the
-			// folder is empty.
-			if (e.Key == Key.Return)
+			// Return does what the Install button does, only while the button is enabled.
+			if (e.Key == Key.Return && buttonInstall.IsEnabled)
 				buttonInstall_Click(null, null);
         }
 

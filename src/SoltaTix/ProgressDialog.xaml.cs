@@ -49,13 +49,13 @@ namespace SoltaTix
 			this.textBlockProgressStep.Text = string.Empty;
 			installerSteps.setStepDisplayTextAndProgress(InstallStep.DownloadSetupArchive, 20, SoltaTix.getStringResource("String_ProgressStep_DownloadSetupArchive"));
 			installerSteps.setStepDisplayTextAndProgress(InstallStep.UnpackSetupArchive, 30, SoltaTix.getStringResource("String_ProgressStep_UnpackSetupArchive"));
-			installerSteps.setStepDisplayTextAndProgress(InstallStep.UpdatePropertiesFromMsi, 33, SoltaTix.getStringResource("String_ProgressStep_UpdatePropertiesFromMsi"));
+			installerSteps.setStepDisplayTextAndProgress(InstallStep.UpdateMsiFile, 33, SoltaTix.getStringResource("String_ProgressStep_UpdatePropertiesFromMsi"));
 			// This step reuses the VC redist display text.
-			installerSteps.setStepDisplayTextAndProgress(InstallStep.EnterBuildDesignForMSI, 42, SoltaTix.getStringResource("String_ProgressStep_InstallVCRedist"));
-			installerSteps.setStepDisplayTextAndProgress(InstallStep.InstallVCRedist, 45, SoltaTix.getStringResource("String_ProgressStep_InstallVCRedist"));
-			installerSteps.setStepDisplayTextAndProgress(InstallStep.InstallNetCoreRedist, 50, SoltaTix.getStringResource("String_ProgressStep_InstallNetCoreRuntime"));
-			installerSteps.setStepDisplayTextAndProgress(InstallStep.InstallMSI, 85, SoltaTix.getStringResource("String_ProgressStep_RunMSI"));
-			installerSteps.setStepDisplayTextAndProgress(InstallStep.RunTormeraPrimary, 100, SoltaTix.getStringResource("String_ProgressStep_StartTormera"));
+			installerSteps.setStepDisplayTextAndProgress(InstallStep.RunVCRedistInstaller_x86, 42, SoltaTix.getStringResource("String_ProgressStep_InstallVCRedist"));
+			installerSteps.setStepDisplayTextAndProgress(InstallStep.RunVCRedistInstaller_x64, 45, SoltaTix.getStringResource("String_ProgressStep_InstallVCRedist"));
+			installerSteps.setStepDisplayTextAndProgress(InstallStep.RunNetCoreInstaller, 50, SoltaTix.getStringResource("String_ProgressStep_InstallNetCoreRuntime"));
+			installerSteps.setStepDisplayTextAndProgress(InstallStep.MSI, 85, SoltaTix.getStringResource("String_ProgressStep_RunMSI"));
+			installerSteps.setStepDisplayTextAndProgress(InstallStep.LaunchTormera, 100, SoltaTix.getStringResource("String_ProgressStep_StartTormera"));
 		}
 
 		protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)

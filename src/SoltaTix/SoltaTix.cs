@@ -643,7 +643,7 @@ namespace SoltaTix
             if (exitReason != ExitReason.Success)
                 parameters["failureReason"] = exitReason.ToString();
 
-            if (InstallerSteps.currentStep != InstallStep.None)
+            if (InstallerSteps.currentStep != InstallStep.Welcome)
                 totalTime += (int)elapsedTime.TotalSeconds;
 
             logRequest(parameters);
