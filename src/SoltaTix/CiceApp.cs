@@ -234,7 +234,9 @@ namespace SoltaTixManaged
 		{
 			Thread thread = new Thread(() =>
 			{
-				int result = work();
+				int result = -1;
+				try { result = work(); }
+				catch (Exception ex) { ManagedData.g_localLogger.logError(name + " failed, ex=" + ex.Message); }
 				ManagedData.g_localLogger.logInfo(name + " ended with " + result);
 				lock (stepLocker)
 					stepResult = result;

@@ -1,12 +1,10 @@
+// Stand-in for the vendor's sign-in session, which is not rebuilt here: it opens a session for
+// this machine (its machine GUID) and closes it again, and logs both. Nothing signs in.
 using System;
 using SoltaTixManaged;
 
 namespace SoltaTix
 {
-	/// <summary>
-	/// Stand-in for the vendor's sign-in session, which is not rebuilt here: it opens a session for
-	/// this machine (its machine GUID) and closes it again, and logs both. Nothing signs in.
-	/// </summary>
 	public class InstallerSession
 	{
 		CiceApp iceApp;

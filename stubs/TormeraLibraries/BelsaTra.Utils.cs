@@ -10,8 +10,8 @@ namespace BelsaTra.Utils
 {
 	public static class GlobalUtils
 	{
-		public const int TormeraAppGeneration = 2024;
-		public const bool IsTormeraForever = false;
+		public static int TormeraAppGeneration { get; } = 2024;
+		public static bool IsTormeraForever { get; } = false;
 
 		public static String GetSetupLogsFolder()
 		{
