@@ -36,7 +36,7 @@ namespace TormeraComponents.TormeraServerAPI
 		}
 
 		// the server that serves a functionality
-		public static String getServerUrl(String functionality)
+		internal static String getServerUrl(String functionality)
 		{
 			return String.Format("{0}://{1}.{2}/{3}", useHttps ? "https" : "http", functionality, discoveryHost, pathPrefix);
 		}
