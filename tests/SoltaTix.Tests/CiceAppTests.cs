@@ -11,16 +11,21 @@ namespace SoltaTix.Tests
 		readonly TestLog log = TestLog.install();
 		readonly CiceApp iceApp = new CiceApp(Path.Combine(TestFolders.create(), "Log_msi.txt"));
 
+		static void waitUntil(Func<bool> ended, string what)
+		{
+			Stopwatch waited = Stopwatch.StartNew();
+			while (!ended())
+			{
+				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), what + " did not end");
+				System.Threading.Thread.Sleep(50);
+			}
+		}
+
 		// polls the step as InstallerSteps does on its timer; its success once it has ended
 		bool waitForStep(InstallStep step)
 		{
 			bool success = false;
-			Stopwatch waited = Stopwatch.StartNew();
-			while (!iceApp.isProcessThreadStepFinished(step, ref success))
-			{
-				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), "the step did not end");
-				System.Threading.Thread.Sleep(50);
-			}
+			waitUntil(() => iceApp.isProcessThreadStepFinished(step, ref success), "the step");
 			return success;
 		}
 
@@ -92,12 +97,7 @@ namespace SoltaTix.Tests
 			Assert.True(iceApp.isTormeraAlive());
 
 			File.WriteAllText(Path.Combine(installDir, "quit"), string.Empty);
-			Stopwatch waited = Stopwatch.StartNew();
-			while (iceApp.isTormeraAlive())
-			{
-				Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), "Tormera did not end");
-				System.Threading.Thread.Sleep(50);
-			}
+			waitUntil(() => !iceApp.isTormeraAlive(), "Tormera");
 		}
 	}
 }
