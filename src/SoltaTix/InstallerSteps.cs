@@ -241,9 +241,8 @@ namespace SoltaTix
 		{
 			try
             { 
-				// OpenWrite does not truncate, so a shorter download over an existing longer file
-				// would leave old trailing bytes.
-				using (var archive = System.IO.File.OpenWrite(filePath))
+				// Create truncates an existing file, so no old trailing bytes remain.
+				using (var archive = System.IO.File.Create(filePath))
 				{
 					using (var client = new HttpClient())
 					{
@@ -612,11 +611,12 @@ namespace SoltaTix
             // the working directory.
             Process mynetshProc = new Process();
 			mynetshProc.StartInfo.UseShellExecute = false;
-			mynetshProc.StartInfo.RedirectStandardOutput = true;
+			mynetshProc.StartInfo.RedirectStandardOutput = false;
 			mynetshProc.StartInfo.FileName = @"mynetsh.bat";
 			mynetshProc.StartInfo.Arguments = taskName + " \"" + getTormeraExePath() + "\"";
             mynetshProc.StartInfo.CreateNoWindow = true;
 			mynetshProc.Start();
+			mynetshProc.Dispose();
 		}
 
         void runPostMsiBatchFile()
@@ -626,10 +626,11 @@ namespace SoltaTix
 			{
 				Process proc = new Process();
 				proc.StartInfo.UseShellExecute = false;
-				proc.StartInfo.RedirectStandardOutput = true;
+				proc.StartInfo.RedirectStandardOutput = false;
 				proc.StartInfo.FileName = postMsiFilename;
 				proc.StartInfo.CreateNoWindow = true;
 				proc.Start();
+				proc.Dispose();
 			}
 		}
 		

@@ -27,9 +27,8 @@ namespace SoltaTix
 			this.WindowStartupLocation = mainPage != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
 			Loaded += ProgressDialog_Loaded;
 
-			// Checks MainBrushResId but then reads ProgressBgBrushResId; if the latter is missing,
-			// the cast yields null and no background is set.
-			if (Resources.Contains(ViewDependentData.Instance.MainBrushResId))
+			// The background is set only when the progress background brush exists.
+			if (Resources.Contains(ViewDependentData.Instance.ProgressBgBrushResId))
 			{
 				this.installProgress_mainPanel.Background = Resources[ViewDependentData.Instance.ProgressBgBrushResId] as ImageBrush;
 			}
@@ -107,12 +106,13 @@ namespace SoltaTix
 				// Polls at the same 500 ms interval as the dialog timer.
 				Thread.Sleep(500);
 			}
+			regKey?.Dispose();
 		}
 
 		private void exitSilentInstaller(ExitReason reason)
 		{
-			silentInstallerIsRunning = false;
 			exitCode = reason;
+			silentInstallerIsRunning = false;
 		}
 
 		DispatcherTimer timer = new DispatcherTimer();

@@ -43,9 +43,12 @@ namespace WebView2Installer
 		{
 			try 
 			{
-				// Only the WOW6432Node path is read; a missing value or a read error yields an
-				// empty string.
-				return Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}", "pv", null) as string ?? string.Empty;
+				// Reads the machine-wide key (WOW6432Node on 64-bit Windows, else the plain one),
+				// then the per-user key; a missing value or a read error yields an empty string.
+				const string clientKey = @"Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
+				return Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\" + clientKey, "pv", null) as string
+					?? Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\" + clientKey, "pv", null) as string
+					?? Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\" + clientKey, "pv", null) as string ?? string.Empty;
 			}
 			catch (Exception) {}
 			return string.Empty;

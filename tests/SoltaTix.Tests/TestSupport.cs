@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using ManagedInterfaces;
+using RSLogger;
 using SoltaTix;
 using Xunit;
 
@@ -47,5 +48,17 @@ namespace SoltaTix.Tests
 		public void logInfo(String text) { }
 		public void reportError(String message) { errors.Add(message); }
 		public void reportInfo(String message) { }
+	}
+
+	// hands out one setup log in a folder of the tests', as SoltaTixLoggerManager does in the setup logs folder
+	class TestLogManager : ILogManager
+	{
+		IRSLogger logger;
+
+		public IRSLogger GetLogger(string name) { return logger; }
+		public IRSLogger GetLogger(Type type) { return logger; }
+		public void Initialize(String configName) { logger = new SoltaTixLogger(Path.Combine(TestFolders.create(), "Log_setup.txt")); }
+		public void SetImmediateFlush(bool value) { }
+		public void Shutdown() { }
 	}
 }
