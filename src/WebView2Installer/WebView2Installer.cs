@@ -14,7 +14,7 @@ namespace WebView2Installer
 		{
 			// Captured once at type load, before Main installs anything, so it reflects the state
 			// before this run.
-			InitialWebView2Version = getWevView2Version();
+			InitialWebView2Version = getWebView2Version();
 			// True if an earlier run left a log value under either the new or the old key.
 			InstallerAlreadyRun = findLogMessage(newInstallerRegKey) || findLogMessage(oldInstallerRegKey);
 		}
@@ -39,7 +39,7 @@ namespace WebView2Installer
 			return Microsoft.Win32.Registry.GetValue(regKey, installerRegValue, null) != null;
 		}
 
-		public static string getWevView2Version()
+		public static string getWebView2Version()
 		{
 			try 
 			{
@@ -56,7 +56,7 @@ namespace WebView2Installer
 
 		public static bool isWebView2Installed()
 		{
-			return !string.IsNullOrEmpty(getWevView2Version());
+			return !string.IsNullOrEmpty(getWebView2Version());
 		}
 
 		[STAThread]
@@ -67,7 +67,7 @@ namespace WebView2Installer
 			// Already installed: logs the found version and skips launching setup.
 			if (isWebView2Installed())
 			{
-				logMessage("WebView2 already installed, pv=" + getWevView2Version());
+				logMessage("WebView2 already installed, pv=" + getWebView2Version());
 				return;
 			}
 
@@ -76,7 +76,7 @@ namespace WebView2Installer
 			procStartInfo.UseShellExecute = false;
 			procStartInfo.FileName = @"MicrosoftEdgeWebview2Setup.exe";
 			procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			procStartInfo.Arguments = string.Format(@"/silent /install");
+			procStartInfo.Arguments = @"/silent /install";
 			var startTime = DateTime.Now;
 			try
 			{
