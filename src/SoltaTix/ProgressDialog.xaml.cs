@@ -104,7 +104,7 @@ namespace SoltaTix
 					catch(Exception){}
 				}
 				// Polls at the same 500 ms interval as the dialog timer.
-				Thread.Sleep(500);
+				Thread.Sleep(InstallerSteps.TIMER_TICK);
 			}
 			regKey?.Dispose();
 		}
@@ -121,7 +121,7 @@ namespace SoltaTix
 			installerSteps.actionExitInstaller = exitSetup;
 
 			progressBar.Value = 0;
-			timer.Interval = TimeSpan.FromMilliseconds(500);
+			timer.Interval = TimeSpan.FromMilliseconds(InstallerSteps.TIMER_TICK);
 			timer.Tick += Timer_Tick;
 			timer.Start();
 		}
