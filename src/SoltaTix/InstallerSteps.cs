@@ -200,9 +200,7 @@ namespace SoltaTix
 				}
 
 				InstallerLoggingAPI.logStepStarting();
-				bool stepStart = startCurrentStep();
-
-				if (!stepStart)
+				if (!startCurrentStep())
                 {
 					InstallerLoggingAPI.logStepFailedToStart();
 					actionExitInstaller(ExitReason.InternalCodeError);
@@ -266,10 +264,9 @@ namespace SoltaTix
 
 									if (totalSize > 0)
 									{
-										// 100L * totalRead is computed as a long, so large files
+										// 100 * totalRead is computed as a long, so large files
 										// do not overflow before the division.
-										var percentage = (byte)Math.Min(100, (100 * totalRead / totalSize));
-										sfxArchive_DownloadedPercentage = percentage;
+										sfxArchive_DownloadedPercentage = (byte)Math.Min(100, (100 * totalRead / totalSize));
 									}
 								}
 							}

@@ -163,7 +163,7 @@ namespace SoltaTix
             logger = RSLogManager.GetLogger(SoltaTixLoggerManager.mainLoggerName);
             ManagedData.g_localLogger = this;
             ManagedData.g_serverLogAPI = this;
-            TormeraComponents.Json.Instance = (TormeraComponents.IJson)fastJSON.JSON.Instance;
+            TormeraComponents.Json.Instance = fastJSON.JSON.Instance;
 
             RSRegistryKeyFixer.applyWriteAccessForEveryoneinHklm("Software\\Tormera", logger);
 
